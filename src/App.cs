@@ -190,16 +190,21 @@ public sealed class ConnectionHealth : IConnectionHealth, IDisposable {
     /// </summary>
     internal static LinkSnapshot Evaluate(bool adapter,bool first,bool second){ return new LinkSnapshot{State=first||second?LinkState.Available:!adapter?LinkState.Disconnected:LinkState.Unknown,Detail=first||second?"Internet reachable (TCP); game-server availability is separate":!adapter?"No active network link; waiting for connection":"Network link exists but TCP checks failed; internet/server cause unknown",Checked=DateTime.UtcNow}; }
     /// <summary>
-    /// The connect attempt to port 443 is limited to 750 ms. A timeout, a refusal and any exception
-    /// all count as unreachable.
+    /// The connect attempt to port 443, or the port after a colon, is limited to 750 ms. A timeout,
+    /// a refusal and any exception all count as unreachable.
     /// </summary>
-    static bool Probe(string address){ try{using(TcpClient c=new TcpClient()){ IAsyncResult wait=c.BeginConnect(address,443,null,null); try{ if(!wait.AsyncWaitHandle.WaitOne(750)) return false; c.EndConnect(wait); return c.Connected;} finally{ wait.AsyncWaitHandle.Close(); }}}catch{return false;} }
+    static bool Probe(string address){ try{using(TcpClient c=new TcpClient()){ string[] part=address.Split(':'); IAsyncResult wait=c.BeginConnect(part[0],part.Length>1?int.Parse(part[1]):443,null,null); try{ if(!wait.AsyncWaitHandle.WaitOne(750)) return false; c.EndConnect(wait); return c.Connected;} finally{ wait.AsyncWaitHandle.Close(); }}}catch{return false;} }
     /// <summary>
     /// Returns at once when disposed, within 2 seconds of the last start, or while a check is still
     /// running, so it can be called on every tick. The second address is tried only when the first
     /// fails, so one check waits at most about 1.5 s on probes.
     /// </summary>
-    public void Poll(){ lock(gate){ if(disposed||DateTime.UtcNow<next||(worker!=null&&!worker.IsCompleted)) return; next=DateTime.UtcNow.AddSeconds(2); worker=Task.Run(()=>{ bool adapter=false; try{adapter=NetworkInterface.GetIsNetworkAvailable();}catch{} bool first=Probe("1.1.1.1"),second=!first&&Probe("8.8.8.8"); LinkSnapshot next2=Evaluate(adapter,first,second); lock(gate){ if(!disposed) current=next2; } }); } }
+    public void Poll(){ lock(gate){ if(disposed||DateTime.UtcNow<next||(worker!=null&&!worker.IsCompleted)) return; next=DateTime.UtcNow.AddSeconds(2); worker=Task.Run(()=>{ bool adapter=false; try{adapter=NetworkInterface.GetIsNetworkAvailable();}catch{} string[] probes=Probes(); bool first=Probe(probes[0]),second=!first&&Probe(probes[probes.Length-1]); LinkSnapshot next2=Evaluate(adapter,first,second); lock(gate){ if(!disposed) current=next2; } }); } }
+    /// <summary>
+    /// CALVITEC_PROBE_ADDRESSES, two comma-separated host[:port] entries, replaces the two public
+    /// probe addresses.
+    /// </summary>
+    static string[] Probes(){ string setting=Environment.GetEnvironmentVariable("CALVITEC_PROBE_ADDRESSES"); return string.IsNullOrWhiteSpace(setting)?new[]{"1.1.1.1","8.8.8.8"}:setting.Split(',').Select(a=>a.Trim()).ToArray(); }
     /// <summary>
     /// Only stops later results from being stored; a check already running is not waited for.
     /// </summary>
