@@ -30,12 +30,10 @@ namespace CalviTec.Tests
         [Fact]
         public void LaunchedClientShowsStartingThenOnlineWithItsTime()
         {
-            engine.Start(); engine.Poll(settings);
-            AccountRuntime runtime = engine.Runtime(account);
+            AccountRuntime runtime = Launch();
             Assert.Equal("Starting client", runtime.Status);
             Assert.Contains("-u", runtime.Process.StartInfo.Arguments);
             Assert.Equal("0", runtime.Process.StartInfo.EnvironmentVariables["CALVITEC_ENABLE_LOGIN_DELAYS"]);
-            blocks = new ClientBlocks(runtime);
             blocks.Set(ClientState.LoginFailed, "", "", "", "Wrong password");
             engine.Poll(settings);
             Assert.Equal("Login failed · Wrong password", runtime.Status);
