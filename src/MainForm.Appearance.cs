@@ -48,13 +48,13 @@ namespace CalviTec
             colors.DropDownItems.Add(new ToolStripSeparator());
             colors.DropDownItems.Add("Custom color...", null, delegate {
                 DataGridViewRow row = grid.CurrentRow; if (row == null) return;
+                // An empty colour, as for a row with the default colour, opens the dialog on the grid
+                // surface colour; it is checked before the dialog, which turns an empty colour into black.
+                Color current = RowAppearance.ColorOf(((Account)row.Tag).RowColor);
                 using (ColorDialog dialog = new ColorDialog {
-                    FullOpen = true, Color = RowAppearance.ColorOf(((Account)row.Tag).RowColor)
+                    FullOpen = true, Color = current.IsEmpty ? Surface : current
                 })
                 {
-                    // An empty colour, as for a row with the default colour, opens the dialog on
-                    // the grid surface colour.
-                    if (dialog.Color.IsEmpty) dialog.Color = Surface;
                     if (dialog.ShowDialog(this) == DialogResult.OK)
                         ChangeAppearance("#" + (dialog.Color.ToArgb() & 0xffffff).ToString("X6"), null);
                 }

@@ -183,7 +183,7 @@ namespace CalviTec
                 Log("Login delays " + (loginDelays.Checked ? "enabled" : "disabled — fast mode") + " for new clients and future reconnects.");
             };
             centerWindows.Text = "Center game windows";
-            centerWindows.AutoSize = true; centerWindows.Checked = settings.CenterWindows; centerWindows.CheckedChanged += delegate { settings.CenterWindows = centerWindows.Checked; TrySave(); Log("Center game windows " + (centerWindows.Checked ? "enabled" : "disabled") + "."); };
+            centerWindows.AutoSize = true; centerWindows.Checked = settings.CenterWindows; centerWindows.CheckedChanged += delegate { settings.CenterWindows = centerWindows.Checked; settings.WindowPlacement = centerWindows.Checked ? PlacementMode.CenterOnce : PlacementMode.Default; TrySave(); Log("Center game windows " + (centerWindows.Checked ? "enabled" : "disabled") + "."); };
             status.Controls.Add(centerWindows);
             status.Controls.Add(discordSettings);
             controls.Controls.Add(status);

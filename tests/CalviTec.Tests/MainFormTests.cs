@@ -70,6 +70,17 @@ namespace CalviTec.Tests
         }
 
         [Fact]
+        public void CenterGameWindowsIsSavedAndCanBeTurnedOffAfterARestart()
+        {
+            Support.Field<CheckBox>(form, "centerWindows").Checked = true;
+            Assert.Equal(PlacementMode.CenterOnce, Settings.Load(ini).EffectivePlacement);
+            using (MainForm restarted = new MainForm(Settings.Load(ini), ini))
+                Support.Field<CheckBox>(restarted, "centerWindows").Checked = false;
+            Settings saved = Settings.Load(ini);
+            Assert.False(saved.CenterWindows); Assert.Equal(PlacementMode.Default, saved.EffectivePlacement);
+        }
+
+        [Fact]
         public void TheRowMenuSetsAColourAndAnEmoji()
         {
             Add("alice", "bob");
