@@ -199,7 +199,7 @@ public sealed class ConnectionHealth : IConnectionHealth, IDisposable {
     /// running, so it can be called on every tick. The second address is tried only when the first
     /// fails, so one check waits at most about 1.5 s on probes.
     /// </summary>
-    public void Poll(){ lock(gate){ if(disposed||DateTime.UtcNow<next||(worker!=null&&!worker.IsCompleted)) return; next=DateTime.UtcNow.AddSeconds(2); worker=Task.Run(()=>{ bool adapter=false; try{adapter=NetworkInterface.GetIsNetworkAvailable();}catch{} string[] probes=Probes(); bool first=Probe(probes[0]),second=!first&&Probe(probes[probes.Length-1]); LinkSnapshot next2=Evaluate(adapter,first,second); lock(gate){ if(!disposed) current=next2; } }); } }
+    public void Poll(){ lock(gate){ if(disposed||DateTime.UtcNow<next||(worker!=null&&!worker.IsCompleted)) return; next=DateTime.UtcNow.AddSeconds(2); worker=Task.Run(()=>{ bool adapter=false; try{adapter=NetworkInterface.GetIsNetworkAvailable();}catch{} string[] probes=Probes(); bool first=Probe(probes[0]),second=!first&&Probe(probes[probes.Length-1]); LinkSnapshot snapshot=Evaluate(adapter,first,second); lock(gate){ if(!disposed) current=snapshot; } }); } }
     /// <summary>
     /// CALVITEC_PROBE_ADDRESSES, two comma-separated host[:port] entries, replaces the two public
     /// probe addresses.
