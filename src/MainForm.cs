@@ -16,7 +16,7 @@ namespace CalviTec
         readonly Label statisticsText = new Label();
         readonly DataGridView grid = new AccountGrid(); readonly TextBox path = new TextBox(), events = new TextBox();
         readonly Button discordSettings = new DiscordSettingsButton(), toggle = new Button(), browse = new Button(), add = new Button(), remove = new Button(), save = new Button();
-        readonly Label notice = new Label(); readonly CheckBox show = new CheckBox(), revealUsers = new CheckBox(), characterTitle = new CheckBox(), centerWindows = new CheckBox(), loginDelays = new CheckBox();
+        readonly Label notice = new Label(); readonly CheckBox showPasswords = new CheckBox(), revealUsers = new CheckBox(), characterTitle = new CheckBox(), centerWindows = new CheckBox(), loginDelays = new CheckBox();
         readonly Timer timer = new Timer(), dllTimer = new Timer(); string currentDllWarning;
         /// <summary>
         /// loading keeps CellValueChanged from calling Sync while LoadRows half-fills the grid.
@@ -99,7 +99,7 @@ namespace CalviTec
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(0, 4, 0, 0) };
             Style(add, "+ Add account", Surface); Style(remove, "Remove", Surface); Style(save, "Save Accounts", Surface);
             actions.Controls.AddRange(new Control[] { add, remove, save });
-            show.Text = "Show passwords"; show.AutoSize = true; show.Margin = new Padding(18, 7, 0, 0); actions.Controls.Add(show);
+            showPasswords.Text = "Show passwords"; showPasswords.AutoSize = true; showPasswords.Margin = new Padding(18, 7, 0, 0); actions.Controls.Add(showPasswords);
             revealUsers.Text = "Reveal usernames"; revealUsers.AutoSize = true; revealUsers.Margin = new Padding(18, 7, 0, 0);
             actions.Controls.Add(revealUsers);
             Style(discordSettings, "Discord alerts", Color.FromArgb(88, 101, 242));
@@ -212,10 +212,10 @@ namespace CalviTec
             {
                 // Columns 1 and 2 are Username and Password. The mask is capped at 16 stars: a
                 // 5-character value shows 5 stars, a 20-character value shows 16.
-                if ((e.ColumnIndex == 1 && !revealUsers.Checked) || (e.ColumnIndex == 2 && !show.Checked))
+                if ((e.ColumnIndex == 1 && !revealUsers.Checked) || (e.ColumnIndex == 2 && !showPasswords.Checked))
                     if (e.Value != null) { e.Value = new string('*', Math.Min(16, e.Value.ToString().Length)); e.FormattingApplied = true; }
             };
-            show.CheckedChanged += delegate { RefreshMask(); };
+            showPasswords.CheckedChanged += delegate { RefreshMask(); };
             // Event lines contain usernames, so hiding usernames also wipes the visible log.
             revealUsers.CheckedChanged += delegate { RefreshMask(); if (!revealUsers.Checked) events.Clear(); };
             grid.EditingControlShowing += delegate(object sender, DataGridViewEditingControlShowingEventArgs e)
@@ -400,7 +400,7 @@ namespace CalviTec
         }
         bool MaskedColumn(int column)
         {
-            return (column == 1 && !revealUsers.Checked) || (column == 2 && !show.Checked);
+            return (column == 1 && !revealUsers.Checked) || (column == 2 && !showPasswords.Checked);
         }
         void RefreshMask()
         {

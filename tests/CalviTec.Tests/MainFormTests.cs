@@ -52,7 +52,7 @@ namespace CalviTec.Tests
             Add("alice");
             grid.Rows[0].Cells[2].Value = new string('x', 20);
             Assert.Equal(new[] { "*****", new string('*', 16) }, new[] { grid.Rows[0].Cells[1].FormattedValue, grid.Rows[0].Cells[2].FormattedValue });
-            Support.Field<CheckBox>(form, "show").Checked = true;
+            Support.Field<CheckBox>(form, "showPasswords").Checked = true;
             Assert.Equal(new string('x', 20), grid.Rows[0].Cells[2].FormattedValue);
             Assert.Equal("*****", grid.Rows[0].Cells[1].FormattedValue);
             Support.Field<CheckBox>(form, "revealUsers").Checked = true;
