@@ -212,7 +212,7 @@ namespace CalviTec
             {
                 // Columns 1 and 2 are Username and Password. The mask is capped at 16 stars: a
                 // 5-character value shows 5 stars, a 20-character value shows 16.
-                if ((e.ColumnIndex == 1 && !revealUsers.Checked) || (e.ColumnIndex == 2 && !showPasswords.Checked))
+                if (MaskedColumn(e.ColumnIndex))
                     if (e.Value != null) { e.Value = new string('*', Math.Min(16, e.Value.ToString().Length)); e.FormattingApplied = true; }
             };
             showPasswords.CheckedChanged += delegate { RefreshMask(); };
